@@ -9,10 +9,13 @@ if ! command -v yt-dlp >/dev/null || ! command -v ffmpeg >/dev/null || ! command
   DEBIAN_FRONTEND=noninteractive apt-get install -y --no-install-recommends yt-dlp ffmpeg openssl ca-certificates
 fi
 [ -x "$here/node_modules/.bin/deno" ] || npm install --prefix "$here" --no-save --no-package-lock deno@2.9.6
-if [ ! -f "$here/cert/localhost.key" ]; then
-  mkdir -p "$here/cert"
+cert=/etc/panda-support
+if [ ! -f "$cert/localhost.key" ]; then
+  mkdir -p "$cert"
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=localhost" -addext "subjectAltName=DNS:localhost" \
-    -keyout "$here/cert/localhost.key" -out "$here/cert/localhost.crt"
+    -keyout "$cert/localhost.key" -out "$cert/localhost.crt"
 fi
-cp "$here/cert/localhost.crt" /usr/local/share/ca-certificates/panda-support-localhost.crt
-update-ca-certificates --fresh >/dev/null
+if ! cmp -s "$cert/localhost.crt" /usr/local/share/ca-certificates/panda-support-localhost.crt; then
+  cp "$cert/localhost.crt" /usr/local/share/ca-certificates/panda-support-localhost.crt
+  update-ca-certificates --fresh >/dev/null
+fi

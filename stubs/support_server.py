@@ -42,7 +42,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(data)
 
-cert = os.path.join(os.path.dirname(os.path.abspath(__file__)), "cert")
+cert = "/etc/panda-support"
 context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
 context.load_cert_chain(os.path.join(cert, "localhost.crt"), os.path.join(cert, "localhost.key"))
 server = http.server.ThreadingHTTPServer(("127.0.0.1", int(sys.argv[1])), Handler)

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace PandaDownloader.Views;
+
+public partial class HistoryPage : UserControl
+{
+    public HistoryPage()
+    {
+        InitializeComponent();
+    }
+}
