@@ -11,8 +11,8 @@ public static class ProcessRunner {
     foreach (var argument in arguments) info.ArgumentList.Add(argument);
     List<string> output = [], errors = [];
     using var process = new Process { StartInfo = info };
-    process.OutputDataReceived += (_, e) => Take(e.Data, output, line);
-    process.ErrorDataReceived += (_, e) => Take(e.Data, errors, line);
+    process.OutputDataReceived += (_, e) => Take(e.Data, output);
+    process.ErrorDataReceived += (_, e) => Take(e.Data, errors);
     process.Start();
     process.BeginOutputReadLine(); process.BeginErrorReadLine();
     try { await process.WaitForExitAsync(cancellation); }
@@ -21,10 +21,10 @@ public static class ProcessRunner {
       throw;
     }
     return new(process.ExitCode, output, errors);
-  }
-  static void Take(string? text, List<string> lines, Action<string>? line) {
-    if (text is null) return;
-    lock (lines) lines.Add(text);
-    line?.Invoke(text);
+    // One line at a time, in the order they arrive, from either stream.
+    void Take(string? text, List<string> lines) {
+      if (text is null) return;
+      lock (output) { lines.Add(text); line?.Invoke(text); }
+    }
   }
 }
