@@ -31,7 +31,7 @@ public sealed class DownloadEngine {
     if (result.ExitCode != 0) throw new IOException(Failure(result));
     using var document = JsonDocument.Parse(string.Join("\n", result.Output));
     var root = document.RootElement;
-    return new(root.TryGetProperty("title", out var title) ? title.GetString() ?? "Media" : "Media", root.TryGetProperty("uploader", out var up) ? up.GetString() ?? "Unknown" : root.TryGetProperty("channel", out var ch) ? ch.GetString() ?? "Unknown" : "Unknown", root.TryGetProperty("duration", out var duration) && duration.TryGetDouble(out var seconds) ? (int)seconds : 0);
+    return new(root.TryGetProperty("title", out var title) ? title.GetString() ?? "Media" : "Media", root.TryGetProperty("uploader", out var up) ? up.GetString() ?? "Unknown" : root.TryGetProperty("channel", out var ch) ? ch.GetString() ?? "Unknown" : "Unknown", root.TryGetProperty("duration", out var duration) && duration.ValueKind == JsonValueKind.Number && duration.TryGetDouble(out var seconds) ? (int)seconds : 0);
   }
   public async Task<string> DownloadAsync(string url, DownloadOptions o, Action<string>? line, CancellationToken cancellation, double? testClipSeconds = null) {
     EnsureComponents();
