@@ -39,7 +39,7 @@ public sealed class DownloadEngine {
     Directory.CreateDirectory(o.Folder);
     var scratch = Path.Combine(o.Folder, ".panda_tmp", Guid.NewGuid().ToString("N"));
     var args = BaseArguments();
-    args.AddRange(["-P", scratch, "-o", "%(title).140B [%(id)s].%(ext)s", "--progress-template", "download:PANDA_PROGRESS:%(progress._percent_str)s|%(progress._speed_str)s|%(progress._eta_str)s", "--print", "after_move:PANDA_FILE:%(filepath)s"]);
+    args.AddRange(["-P", scratch, "-o", "%(title).140B [%(id)s].%(ext)s", "--progress-template", "download:" + ProgressPrefix + "%(progress._percent_str)s|%(progress._speed_str)s|%(progress._eta_str)s", "--print", "after_move:" + FilePrefix + "%(filepath)s"]);
     if (o.Format == "MP4") {
       var limit = o.Quality switch { "720p" => 720, "1080p" => 1080, "1440p" => 1440, "4K" => 2160, _ => 0 };
       args.AddRange(["-f", limit == 0 ? "bv*+ba/b" : $"bv*[height<={limit}]+ba/b[height<={limit}]/b", "--merge-output-format", "mp4", "--recode-video", "mp4"]);

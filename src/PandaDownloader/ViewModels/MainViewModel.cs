@@ -666,9 +666,9 @@ public sealed class MainViewModel : ObservableObject
 
     private void HandleLine(DownloadJob job, string line)
     {
-        if (line.StartsWith("PANDA_PROGRESS:"))
+        if (line.StartsWith(DownloadEngine.ProgressPrefix))
         {
-            var parts = line["PANDA_PROGRESS:".Length..].Split('|');
+            var parts = line[DownloadEngine.ProgressPrefix.Length..].Split('|');
             var pct = Regex.Match(parts[0], @"[\d.]+");
             if (double.TryParse(pct.Value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var value))
                 job.Progress = value;
@@ -683,14 +683,14 @@ public sealed class MainViewModel : ObservableObject
                 }
             }
         }
-        else if (line.StartsWith("PANDA_CONVERT:") || line.StartsWith("[Merger]") || line.StartsWith("[VideoConvertor]") || line.StartsWith("[ExtractAudio]"))
+        else if (line.StartsWith(DownloadEngine.ConvertPrefix) || line.StartsWith("[Merger]") || line.StartsWith("[VideoConvertor]") || line.StartsWith("[ExtractAudio]"))
         {
             job.Status = "Finishing your file…";
             job.Detail = job.Options.Format == "MP4" ? "Merging video and audio" : "Converting with your audio settings";
             job.Speed = "";
             job.Eta = "";
         }
-        else if (!line.StartsWith("PANDA_FILE:"))
+        else if (!line.StartsWith(DownloadEngine.FilePrefix))
         {
             AddLog(line);
         }
