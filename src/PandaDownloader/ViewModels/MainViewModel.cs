@@ -34,11 +34,11 @@ public sealed class MainViewModel : ObservableObject
     private string? contactFingerprint;
     private string? contactRequestId;
 
-    public MainViewModel(SettingsStore store, DownloadEngine? engine = null, System.Windows.Threading.Dispatcher? dispatcher = null)
+    public MainViewModel(SettingsStore store, DownloadEngine? engine = null, Dispatcher? dispatcher = null)
     {
         this.store = store;
         this.engine = engine ?? new DownloadEngine();
-        this.dispatcher = dispatcher ?? (Application.Current as Application)?.Dispatcher ?? Dispatcher.CurrentDispatcher;
+        this.dispatcher = dispatcher ?? Application.Current?.Dispatcher ?? Dispatcher.CurrentDispatcher;
 
         var s = store.Data;
         selectedFormat = Formats.Contains(s.Format) ? s.Format : "MP3";
